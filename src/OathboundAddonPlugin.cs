@@ -763,8 +763,9 @@ namespace OathboundAddon
 
         public static void ApplyOathboundHudOffsets()
         {
-            // With both offsets at zero, nothing is touched and no base is captured.
-            if (AbilityPromptOffsetX.Value == 0f && AbilityPromptOffsetY.Value == 0f) return;
+            // With both offsets at zero and no base captured yet, nothing is touched. Once a base is
+            // captured, a return to zero puts the elements back on it.
+            if (AbilityPromptOffsetX.Value == 0f && AbilityPromptOffsetY.Value == 0f && !_hasBaseSpellHintPos && !_hasBaseHunterHealthPos) return;
 
             try
             {
@@ -1058,6 +1059,7 @@ namespace OathboundAddon
             player?.GetComponent<ZNetView>()?.GetZDO()?.Set(ZdoStanceKey, (int)WolfStance.Heel);
             if (pet != null)
             {
+                pet.GetComponent<ZNetView>()?.GetZDO()?.Set(ZdoStanceKey, (int)WolfStance.Heel);
                 MonsterAI ai = pet.GetComponent<MonsterAI>();
                 if (ai != null)
                 {
