@@ -13,14 +13,10 @@ namespace BepInEx
     {
         public BepInPlugin(string guid, string name, string version)
         {
-            GUID = guid;
             Name = name;
-            Version = version;
         }
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -28,14 +24,9 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
+        public BepInDependency(string guid, DependencyFlags flags)
         {
-            DependencyGUID = guid;
-            Flags = flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -117,12 +108,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
@@ -130,7 +121,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            System.Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+            System.Console.WriteLine($"[{level,-7}:{_sourceName,10}] {data}");
         }
     }
 }

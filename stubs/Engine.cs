@@ -90,7 +90,7 @@ namespace UnityEngine
         /// <summary>
         /// Adds the component and runs its Awake at once.
         /// </summary>
-        public Component AddComponent(Type type)
+        private Component AddComponent(Type type)
         {
             Component c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
@@ -211,7 +211,6 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public string name;
     }
 
     public class Material : Object
@@ -224,11 +223,11 @@ namespace UnityEngine
         public int sortingOrder;
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public enum KeyCode { None, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Escape }
 
@@ -393,7 +392,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple }
 
         public Sprite sprite;
         public Type type;
@@ -432,8 +431,8 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight }
 
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution;
@@ -452,12 +451,12 @@ namespace TMPro
     {
     }
 
-    public enum TextAlignmentOptions { Left, Center, Right }
+    public enum TextAlignmentOptions { Left, Center }
 
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace }
+    public enum TextWrappingModes { Normal, PreserveWhitespace }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
     public class TMP_Text : UnityEngine.UI.Graphic
     {

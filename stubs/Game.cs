@@ -425,7 +425,7 @@ public static class World
     /// <summary>
     /// Builds the world that a plug-in finds when the game has loaded, and returns the local player.
     /// </summary>
-    public static Player Start(string playerName = "Ragnar")
+    public static Player Start()
     {
         GameObject gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
         GameObject hud = Add(gui.transform, "hud", typeof(Hud));
@@ -440,13 +440,13 @@ public static class World
         foreach (string item in new[] { "TrophyWolf", "ShieldWood", "WolfPelt", "StaffShield" })
         {
             GameObject prefab = new GameObject(item, typeof(ItemDrop));
-            prefab.GetComponent<ItemDrop>().m_itemData.m_icon = new Sprite { name = item };
+            prefab.GetComponent<ItemDrop>().m_itemData.m_icon = new Sprite();
             prefab.SetActive(false);
             ObjectDB.instance.m_items.Add(prefab);
         }
         GameObject player = new GameObject("Player", typeof(ZNetView), typeof(Player), typeof(PlayerController));
         Player.m_localPlayer = player.GetComponent<Player>();
-        Player.m_localPlayer.m_name = playerName;
+        Player.m_localPlayer.m_name = "Ragnar";
         return Player.m_localPlayer;
     }
 

@@ -23,12 +23,8 @@ namespace Warrior.Mod
     /// </summary>
     public class HunterCompanion : MonoBehaviour
     {
-        public Character m_character;
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Awake()
         {
-            m_character = GetComponent<Character>();
         }
     }
 
