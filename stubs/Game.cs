@@ -66,7 +66,7 @@ public class PlayerController : MonoBehaviour
         if (Input.GetKey(KeyCode.A)) move.x -= 1f;
         if (move.magnitude == 0f) return;
         transform.forward = move * (1f / move.magnitude);
-        transform.position += move * (m_speed * Time.deltaTime / move.magnitude);
+        transform.position += transform.forward * (m_speed * Time.deltaTime);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -248,11 +248,6 @@ public class ZNetView : MonoBehaviour
         m_zdo = new ZDO(new ZDOID(s_nextId++));
     }
 
-    private void OnDestroy()
-    {
-        m_zdo = null;
-    }
-
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.m_owner == ZDO.LocalSession;
@@ -318,7 +313,7 @@ public class Tameable : MonoBehaviour
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 
     public static MessageHud instance;
 
