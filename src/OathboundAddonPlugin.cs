@@ -1196,8 +1196,9 @@ namespace OathboundAddon
                 catch { }
             }
 
-            // Fallback is the HunterCompanion nearest the player by straight-line distance. With
-            // none in the scene, nothing is registered and the previous references stay.
+            // Fallback is the HunterCompanion following the player that is nearest by straight-line
+            // distance, so another player's wolf is never taken. With none in the scene, nothing is
+            // registered and the previous references stay.
             Warrior.Mod.HunterCompanion[] comps = UnityEngine.Object.FindObjectsByType<Warrior.Mod.HunterCompanion>(FindObjectsSortMode.None);
             if (comps != null && comps.Length > 0)
             {
@@ -1208,7 +1209,7 @@ namespace OathboundAddon
                 Vector3 pPos = player.transform.position;
                 foreach (var comp in comps)
                 {
-                    if (comp == null) continue;
+                    if (comp == null || comp.GetComponent<MonsterAI>()?.GetFollowTarget() != player.gameObject) continue;
                     float d = Vector3.Distance(pPos, comp.transform.position);
                     if (d < minD)
                     {

@@ -12,12 +12,13 @@ namespace OathboundAddon
     {
         /// <summary>
         /// The stance is read from the wolf's ZDO, so every client sees the command given by its owner.
-        /// A wolf with no stance stored takes the current one.
+        /// A wolf with no stance stored takes the current one if it is the registered wolf, else Free Hunt.
         /// </summary>
         public static WolfStance GetStance(GameObject wolf)
         {
+            WolfStance stance = OathboundAddonPlugin.ActiveCompanion != null && wolf == OathboundAddonPlugin.ActiveCompanion.gameObject ? OathboundAddonPlugin.CurrentStance : WolfStance.FreeHunt;
             ZDO zdo = wolf.GetComponent<ZNetView>()?.GetZDO();
-            return zdo != null ? (WolfStance)zdo.GetInt(OathboundAddonPlugin.ZdoStanceKey, (int)OathboundAddonPlugin.CurrentStance) : OathboundAddonPlugin.CurrentStance;
+            return zdo != null ? (WolfStance)zdo.GetInt(OathboundAddonPlugin.ZdoStanceKey, (int)stance) : stance;
         }
 
         private static bool Prefix(MonsterAI __instance)
@@ -107,14 +108,14 @@ namespace OathboundAddon
     }
 
     /// <summary>
-    /// A name set on a wolf companion through the SetName RPC is saved for later wolves.
+    /// A name set on the registered wolf through the SetName RPC is saved for later wolves.
     /// </summary>
     [HarmonyPatch(typeof(Tameable), "RPC_SetName")]
     public static class Patch_Tameable_RPC_SetName
     {
         private static void Postfix(Tameable __instance, string name)
         {
-            if (OathboundAddonPlugin.IsWolfCompanion(__instance.gameObject))
+            if (OathboundAddonPlugin.ActiveCompanion != null && __instance.gameObject == OathboundAddonPlugin.ActiveCompanion.gameObject)
             {
                 OathboundAddonPlugin.SaveWolfName(name);
             }

@@ -63,10 +63,12 @@ namespace Warrior.Mod
             Player player = Player.m_localPlayer;
             if (player == null || !Input.GetKeyDown(KeyCode.H) || !string.Equals(_state.ClassId, "hunter", StringComparison.OrdinalIgnoreCase)) return;
             if (ZNetScene.instance.FindInstance(_hunterPet) != null) return;
-            GameObject wolf = new GameObject("Wolf", typeof(Rigidbody), typeof(ZNetView), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(HunterCompanion));
+            GameObject wolf = new GameObject("Wolf", typeof(Rigidbody), typeof(ZNetView), typeof(Character), typeof(MonsterAI), typeof(Tameable));
             wolf.transform.position = player.transform.position + new Vector3(2f, 0f, 0f);
             wolf.GetComponent<MonsterAI>().SetFollowTarget(player.gameObject);
             _hunterPet = wolf.GetComponent<ZNetView>().GetZDO().m_uid;
+            // The wolf is marked last, once it is set up as the player's pet.
+            wolf.AddComponent<HunterCompanion>();
             Logger.LogInfo("Hunter wolf summoned");
         }
 

@@ -328,6 +328,24 @@ namespace OathboundAddon.Tests
             Input.Release(KeyCode.H);
             Assert.Equal(ZNetScene.instance.FindInstance(Rpg._hunterPet), OathboundAddonPlugin.ActiveWolfCharacter.gameObject);
             typeof(OathboundAddonPlugin).GetField("_nextPetSearchTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+
+            // With no pet id, another player's wolf nearer than ours is neither taken, nor saves its name, nor takes our stance.
+            Stance("Card_HEEL");
+            Character mine = OathboundAddonPlugin.ActiveWolfCharacter;
+            ZDOID pet = Rpg._hunterPet;
+            Rpg._hunterPet = new ZDOID(0);
+            string saved = OathboundAddonPlugin.GetSavedWolfName();
+            GameObject other = new GameObject("Wolf", typeof(ZNetView), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Warrior.Mod.HunterCompanion));
+            other.transform.position = Me.transform.position;
+            other.GetComponent<MonsterAI>().SetFollowTarget(new GameObject("Bjorn"));
+            OathboundAddonPlugin.FindLocalHunterPet(Me);
+            other.GetComponent<Tameable>().SetName("Skoll");
+            bool othersWolfSenses = other.GetComponent<MonsterAI>().CanSenseTarget(mine);
+            Rpg._hunterPet = pet;
+            UnityEngine.Object.Destroy(other);
+            Assert.Equal(mine, OathboundAddonPlugin.ActiveWolfCharacter);
+            Assert.Equal(saved, OathboundAddonPlugin.GetSavedWolfName());
+            Assert.True(othersWolfSenses);
         }
 
         [Fact]
