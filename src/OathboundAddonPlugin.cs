@@ -60,7 +60,7 @@ namespace OathboundAddon
         public static Vector3 StayPosition = Vector3.zero;
 
         // Cached companion references for robust stance/recall handling
-        public static Warrior.Mod.HunterCompanion ActiveCompanion;
+        public static HunterCompanion ActiveCompanion;
         public static Character ActiveWolfCharacter;
         public static MonsterAI ActiveWolfMonsterAI;
         public static BaseAI ActiveWolfBaseAI;
@@ -155,7 +155,7 @@ namespace OathboundAddon
             {
                 // The host plugin type is found through HunterCompanion's assembly. A missing type
                 // or field leaves the field null, and every reader checks before use.
-                Type oathboundPluginType = typeof(Warrior.Mod.HunterCompanion).Assembly.GetType("Warrior.Mod.Plugin");
+                Type oathboundPluginType = typeof(HunterCompanion).Assembly.GetType("Warrior.Mod.Plugin");
                 if (oathboundPluginType != null)
                 {
                     _pluginInstanceField = AccessTools.Field(oathboundPluginType, "Instance");
@@ -185,7 +185,7 @@ namespace OathboundAddon
             try
             {
                 // Patched by hand because the target type is only reachable by reflection.
-                Type pType = typeof(Warrior.Mod.HunterCompanion).Assembly.GetType("Warrior.Mod.Plugin");
+                Type pType = typeof(HunterCompanion).Assembly.GetType("Warrior.Mod.Plugin");
                 if (pType != null)
                 {
                     MethodInfo lateUpdateMethod = AccessTools.Method(pType, "LateUpdate");
@@ -236,7 +236,7 @@ namespace OathboundAddon
             }
         }
 
-        public static void RegisterCompanion(Warrior.Mod.HunterCompanion comp)
+        public static void RegisterCompanion(HunterCompanion comp)
         {
             // A null companion clears every cached reference and hides the badge.
             if (comp == null)
@@ -605,8 +605,8 @@ namespace OathboundAddon
                 });
 
                 RectTransform iconRt = CreateRect(cardRt, "Icon", 12f, 12f, 42f, 42f, new Vector2(0, 1), new Vector2(0, 1), new Vector2(0, 1));
-                UnityEngine.UI.Image iconImg = iconRt.gameObject.AddComponent<UnityEngine.UI.Image>();
-                UnityEngine.Sprite itemIcon = GetItemIcon(icons[i]);
+                Image iconImg = iconRt.gameObject.AddComponent<Image>();
+                Sprite itemIcon = GetItemIcon(icons[i]);
                 if (itemIcon != null)
                 {
                     iconImg.sprite = itemIcon;
@@ -858,7 +858,7 @@ namespace OathboundAddon
             // Any object carrying HunterCompanion counts, not only the registered wolf.
             if (go == null) return false;
             if (ActiveWolfCharacter != null && go == ActiveWolfCharacter.gameObject) return true;
-            if (go.GetComponent<Warrior.Mod.HunterCompanion>() != null) return true;
+            if (go.GetComponent<HunterCompanion>() != null) return true;
             return false;
         }
 
@@ -1183,7 +1183,7 @@ namespace OathboundAddon
                             GameObject petGo = ZNetScene.instance.FindInstance(petId);
                             if (petGo != null)
                             {
-                                Warrior.Mod.HunterCompanion petComp = petGo.GetComponent<Warrior.Mod.HunterCompanion>();
+                                HunterCompanion petComp = petGo.GetComponent<HunterCompanion>();
                                 if (petComp != null)
                                 {
                                     RegisterCompanion(petComp);
@@ -1199,10 +1199,10 @@ namespace OathboundAddon
             // Fallback is the HunterCompanion following the player that is nearest by straight-line
             // distance, so another player's wolf is never taken. With none in the scene, nothing is
             // registered and the previous references stay.
-            Warrior.Mod.HunterCompanion[] comps = UnityEngine.Object.FindObjectsByType<Warrior.Mod.HunterCompanion>(FindObjectsSortMode.None);
+            HunterCompanion[] comps = UnityEngine.Object.FindObjectsByType<HunterCompanion>(FindObjectsSortMode.None);
             if (comps != null && comps.Length > 0)
             {
-                Warrior.Mod.HunterCompanion closest = null;
+                HunterCompanion closest = null;
                 // Ties keep the first one found, and FindObjectsSortMode.None gives no fixed
                 // order.
                 float minD = float.MaxValue;
