@@ -185,10 +185,10 @@ namespace OathboundAddon
             try
             {
                 // Patched by hand because the target type is only reachable by reflection.
-                Type pType = typeof(HunterCompanion).Assembly.GetType("Warrior.Mod.Plugin");
-                if (pType != null)
+                Type oathboundPluginType = typeof(HunterCompanion).Assembly.GetType("Warrior.Mod.Plugin");
+                if (oathboundPluginType != null)
                 {
-                    MethodInfo lateUpdateMethod = AccessTools.Method(pType, "LateUpdate");
+                    MethodInfo lateUpdateMethod = AccessTools.Method(oathboundPluginType, "LateUpdate");
                     if (lateUpdateMethod != null)
                     {
                         MethodInfo postfixMethod = AccessTools.Method(typeof(OathboundAddonPlugin), "OnOathboundLateUpdatePostfix");
