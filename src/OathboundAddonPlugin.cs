@@ -31,7 +31,7 @@ namespace OathboundAddon
         // Direct access to MonsterAI's private target creature field
         public static AccessTools.FieldRef<MonsterAI, Character> TargetCreatureRef;
 
-        // Reflection fields bindings for real OathboundRpgPlugin fields
+        // Reflection bindings for the host plugin's fields
         private static FieldInfo _pluginInstanceField;
         private static FieldInfo _stateField;
         private static FieldInfo _progressHudClassIdField;
@@ -117,7 +117,7 @@ namespace OathboundAddon
             Instance = this;
             Log = Logger;
 
-            // Bind new keybind and UI configurations
+            // Bind keybind and UI configurations
             CommandWindowKey = Config.Bind("Controls", "CommandWindowKey", KeyCode.G, "Key to open/toggle the Hunter Companion command window.");
             HoldMode = Config.Bind("Controls", "HoldMode", false, "If true, hold key to display window and release to close. If false (default), press key to toggle window.");
             ShowHudBadge = Config.Bind("UI", "ShowHudBadge", true, "Show the subtle, semi-transparent wolf stance badge on your HUD.");
@@ -927,8 +927,7 @@ namespace OathboundAddon
                     Splatform.PlatformManager.DistributionPlatform.LocalUser != null && 
                     Splatform.PlatformManager.DistributionPlatform.LocalUser.IsSignedIn)
                 {
-                    Splatform.PlatformUserID pid = Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID;
-                    return pid.ToString();
+                    return Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID.ToString();
                 }
             }
             catch { }
